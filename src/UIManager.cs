@@ -1,0 +1,9 @@
+using UnityEngine;
+using UniRx;
+
+public class UIManager : MonoBehaviour {
+    /// <summary>
+    /// Static field shared by all instances; it stays null until something assigns it.
+    /// </summary>
+    public static UniRx.IObservable<int> PlayerProfit;
+}
