@@ -5,5 +5,5 @@ public class UIManager : MonoBehaviour {
     /// <summary>
     /// Static field shared by all instances; it stays null until something assigns it.
     /// </summary>
-    public static UniRx.IObservable<int> PlayerProfit;
+    public static System.IObservable<int> PlayerProfit;
 }
