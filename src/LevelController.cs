@@ -247,6 +247,7 @@ public class LevelController : MonoBehaviour
                 dummy.position,
                 Quaternion.LookRotation(dummy.DirectionTo(levelCenter).Horizontal().normalized, Vector3.up),
                 transform));
+            _activeBots.Add(_bots[_bots.Count - 1]);
             return;
         }
         // Reached when difficultyLevel is 0, or when the roll is not below the final sum
@@ -255,6 +256,7 @@ public class LevelController : MonoBehaviour
             dummy.position,
             Quaternion.LookRotation(dummy.DirectionTo(levelCenter).Horizontal().normalized, Vector3.up),
             transform));
+        _activeBots.Add(_bots[_bots.Count - 1]);
     }
 
     public void Pause(bool show)

@@ -366,7 +366,7 @@ namespace SaveGame
         public static SelectedPants pants = new SelectedPants();
         public static SelectedSkin skin = new SelectedSkin();
         public static SelectedHat hat = new SelectedHat();
-        public static SelectedHat sash = new SelectedHat();
+        public static SelectedSash sash = new SelectedSash();
         public static SelectedBoots boots = new SelectedBoots();
 
         public static SkinData skinData = new SkinData();
