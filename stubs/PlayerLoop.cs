@@ -21,8 +21,8 @@ namespace UnityEngine
         static float fixedTime;
 
         /// <summary>The clocks and frame sources that UniRx runs on; renewed with each scene.</summary>
-        public static HistoricalScheduler gameClock = new HistoricalScheduler(), realClock = new HistoricalScheduler();
-        public static Subject<long> update = new Subject<long>(), fixedUpdate = new Subject<long>();
+        internal static HistoricalScheduler gameClock = new HistoricalScheduler(), realClock = new HistoricalScheduler();
+        internal static Subject<long> update = new Subject<long>(), fixedUpdate = new Subject<long>();
         static long frame;
 
         /// <summary>Awake (once) and OnEnable for every script under root that is now active.</summary>
