@@ -15,12 +15,11 @@ public static class Level
     public static GameObject loadingPanel, tutor, loseWindow, pauseWindow, shield, border;
     public static List<GameObject> tutorPanels;
 
-    static void Set(object target, string field, object value)
-    {
-        var t = target.GetType();
-        while (t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) == null) t = t.BaseType;
-        t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(target, value);
-    }
+    /// <summary>A serialized field as the engine finds it: any access, declared here or in a base class.</summary>
+    public static FieldInfo Field(Type type, string name) =>
+        type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? Field(type.BaseType, name);
+
+    public static void Set(object target, string field, object value) => Field(target.GetType(), field).SetValue(target, value);
 
     static GameObject Make(string name, Transform parent = null, Vector3 position = default, bool active = true)
     {

@@ -116,10 +116,11 @@ namespace UnityEngine
             var entered = touching.Where(p => !contacts.Contains(p)).ToList();
             contacts.Clear();
             contacts.UnionWith(touching);
-            foreach (var (a, b) in entered)
+            // Destroys wait for the frame's end, so both sides stay alive through both messages.
+            foreach (var (a, b) in entered.Where(p => p.Item1 && p.Item2))
             {
-                if (a && b) Send(a.gameObject, "OnTriggerEnter", b);
-                if (a && b) Send(b.gameObject, "OnTriggerEnter", a);
+                Send(a.gameObject, "OnTriggerEnter", b);
+                Send(b.gameObject, "OnTriggerEnter", a);
             }
             fixedUpdate.OnNext(frame);
         }

@@ -71,6 +71,7 @@ namespace UniRx
         public static IObservable<T> DistinctUntilChanged<T>(this IObservable<T> source) => Rx.DistinctUntilChanged(source);
         public static IObservable<T> TakeUntil<T, U>(this IObservable<T> source, IObservable<U> other) => Rx.TakeUntil(source, other);
         public static IConnectableObservable<T> Publish<T>(this IObservable<T> source) => Rx.Publish(source);
+
         /// <summary>An exception in onNext is logged and ends this subscription, as Unity logs it and goes on.</summary>
         public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext)
         {

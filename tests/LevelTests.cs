@@ -57,10 +57,8 @@ public class LevelTests
         Wait(0.04);
     }
 
-    static FieldInfo Field(Type type, string name) =>
-        type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? Field(type.BaseType, name);
-    static T Get<T>(object target, string name) => (T)Field(target.GetType(), name).GetValue(target);
-    static void Set(object target, string name, object value) => Field(target.GetType(), name).SetValue(target, value);
+    static T Get<T>(object target, string name) => (T)Level.Field(target.GetType(), name).GetValue(target);
+    static void Set(object target, string name, object value) => Level.Set(target, name, value);
 
     static T Spawn<T>(Vector3 position, float velocity = 0, bool inLevel = false) where T : Bot
     {
