@@ -148,7 +148,7 @@ public class LevelController : MonoBehaviour
             var record = SaveProfileManager.Record.Value;
             RecordText.text = $"{record / 60}:{record % 60}";
             TimeText.text = $"{timer / 60}:{timer % 60}";
-        });
+        }).AddTo(this);
 
         // Crossing the max x bound moves the player to the min x bound; the next three blocks
         // cover the other edges. Tied to the player's lifetime.

@@ -20,9 +20,9 @@ namespace UnityEngine
         static readonly HashSet<(Collider, Collider)> contacts = new HashSet<(Collider, Collider)>();
         static float fixedTime;
 
-        /// <summary>The clocks and frame sources that UniRx runs on; renewed with each scene.</summary>
-        internal static HistoricalScheduler gameClock = new HistoricalScheduler(), realClock = new HistoricalScheduler();
-        internal static Subject<long> update = new Subject<long>(), fixedUpdate = new Subject<long>();
+        /// <summary>The clocks and frame sources that UniRx runs on; they outlive a scene load, as UniRx's dispatcher does.</summary>
+        internal static readonly HistoricalScheduler gameClock = new HistoricalScheduler(), realClock = new HistoricalScheduler();
+        internal static readonly Subject<long> update = new Subject<long>(), fixedUpdate = new Subject<long>();
         static long frame;
 
         /// <summary>Awake (once) and OnEnable for every script under root that is now active.</summary>
@@ -143,10 +143,6 @@ namespace UnityEngine
             objects.Clear();
             destroys.Clear();
             contacts.Clear();
-            gameClock = new HistoricalScheduler();
-            realClock = new HistoricalScheduler();
-            update = new Subject<long>();
-            fixedUpdate = new Subject<long>();
             Time.time = fixedTime = 0;
             loading = true;
             try { build?.Invoke(); }

@@ -350,6 +350,11 @@ public class LevelTests
         Play();
         Wait(1);
         Assert.Equal(("0:2", "0:4", "4", "0"), (Controller.TimeText.text, Controller.RecordText.text, Controller.MoneyText.text, Controller.RewardText.text));
+
+        Ship.SufferDamage(200);
+        Do("replay");
+        Wait(8.1);
+        Assert.Equal(("0:4", "0:4"), (Controller.TimeText.text, Controller.RecordText.text));
     }
 
     [Fact]
