@@ -439,8 +439,11 @@ public class LevelTests
     {
         SaveProfileManager.Money.Value = 7;
         SaveProfileManager.Record.Value = 9;
+        SaveProfileManager.hat.Number = 2;
+        SaveProfileManager.bootsData.OnBuy(2);
         SaveProfileManager.ResetTrigger();
-        Assert.Equal((0, 0), (SaveProfileManager.Money.Value, SaveProfileManager.Record.Value));
+        Assert.Equal((0, 0, 0), (SaveProfileManager.Money.Value, SaveProfileManager.Record.Value, SaveProfileManager.hat.Number));
+        Assert.Equal((true, false), (SaveProfileManager.bootsData.IsBought(0), SaveProfileManager.bootsData.IsBought(2)));
         PlayerPrefs.SetInt("Money", 11);
         PlayerPrefs.SetInt("Record", 13);
         SaveProfileManager.LoadTrigger();

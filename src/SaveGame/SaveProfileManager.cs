@@ -82,6 +82,7 @@ namespace SaveGame
             public virtual void OnReset()
             {
                 PlayerPrefs.DeleteKey(Name);
+                value = 0;
                 OnSave();
             }
             public virtual void OnSave()
@@ -303,6 +304,13 @@ namespace SaveGame
                 // IsBought reloads.
                 value |= 1 << number;
                 OnSave();
+            }
+
+            public override void OnReset()
+            {
+                // Item 0 stays owned.
+                base.OnReset();
+                OnBuy(0);
             }
         }
         
