@@ -37,6 +37,7 @@ public class PoliceShip : Bot {
 
     #region LifeStyle
     BoolReactiveProperty _leaveBattlefield = new BoolReactiveProperty(false);
+    bool _debrisLeft;
     #endregion
 
     #region Rewards
@@ -181,6 +182,9 @@ public class PoliceShip : Bot {
     }
 
     private void LeaveDebris() {
+        // Once only: another hit or touch can come before the destroy at the frame's end.
+        if (_debrisLeft) return;
+        _debrisLeft = true;
         var debris = Instantiate(_debris, transform.position, transform.rotation);
         debris.value = value;
 
