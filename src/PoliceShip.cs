@@ -109,11 +109,11 @@ public class PoliceShip : Bot {
            LeaveDebris();
         });
 
-        var IObservableByToIObservableByChanged = Player.ObservablePosition.Select(pos => (pos - transform.position).sqrMagnitude);
+        var sqrDistance = Player.ObservablePosition.Select(pos => (pos - transform.position).sqrMagnitude);
 
         // Publish shares one player-position subscription among all distance consumers. It must be
         // assigned before any strategy starts, since both read it.
-        var connectableSqrDistance = IObservableByToIObservableByChanged.Publish();
+        var connectableSqrDistance = sqrDistance.Publish();
         ObservableSqrDistance = connectableSqrDistance;
         connectableSqrDistance.Connect().AddTo(this);
 
