@@ -61,10 +61,10 @@ public class Player : MonoBehaviour
         _radius = _collider.bounds.extents.magnitude;
 
         //add skin
-        GameObject _player = Instantiate(_skins.Skins[SaveGame.SaveProfileManager.skin.Number].prefab, transform.position, Quaternion.identity);
-        _player.transform.SetParent(transform);
-        (_collider as CapsuleCollider).height = _player.GetComponent<MeshFilter>().mesh.bounds.extents.z * _player.transform.localScale.z * 1.5f;
-        (_collider as CapsuleCollider).radius = _player.GetComponent<MeshFilter>().mesh.bounds.extents.x * _player.transform.localScale.z * 0.75f;
+        GameObject skinModel = Instantiate(_skins.Skins[SaveGame.SaveProfileManager.skin.Number].prefab, transform.position, Quaternion.identity);
+        skinModel.transform.SetParent(transform);
+        (_collider as CapsuleCollider).height = skinModel.GetComponent<MeshFilter>().mesh.bounds.extents.z * skinModel.transform.localScale.z * 1.5f;
+        (_collider as CapsuleCollider).radius = skinModel.GetComponent<MeshFilter>().mesh.bounds.extents.x * skinModel.transform.localScale.z * 0.75f;
 
         //PlayerParams
         MaxHealth = _skins.Skins[SaveGame.SaveProfileManager.skin.Number].Health;
